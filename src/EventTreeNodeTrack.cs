@@ -1,0 +1,7 @@
+namespace Library
+{
+	/// <summary>
+	/// Tracking handler; receives only the node currently being tracked.
+	/// </summary>
+	public delegate void EventTreeNodeTrack(CtrlTreeNode n);
+}
