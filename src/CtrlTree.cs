@@ -76,7 +76,7 @@ public class CtrlTree : System.Windows.Forms.Control
 
     public event Library.EventTreeDoubleClick TreeDoubleClick;
 
-    public event Library.EventTreeDoubleClick TreeRepeatClick;
+    public event Library.EventTreeRepeatClick TreeRepeatClick;
 
     //--/--/--/-- constructors --/--/--/--//
 
