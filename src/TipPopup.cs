@@ -19,6 +19,7 @@ namespace Library {
 		private int       t_off;
 		private bool      t_always;
 		private Form      t_owner;
+		private string    t_text;
 		private ArrayList t_lines = new ArrayList();
 		private ArrayList t_fonts = new ArrayList();
 
@@ -50,7 +51,7 @@ namespace Library {
 			t_owner = owner;
 			t_on = on;
 			t_off = off;
-			SetText(text);
+			t_text = text;
 			Location = new Point(x, y);
 			t_timer.Start();
 		}
@@ -65,13 +66,17 @@ namespace Library {
 
 		//-----
 		private void Timer_Tick(object sender, EventArgs e) {
-			// Shown from tick t_on on, while allowed, and hidden for good after t_off more.
+			// Shown from tick t_on on, while allowed, and hidden for good after t_off more. The text
+			// is laid out only when it shows, not on each of the mouse moves that restart it.
 			t_ticks++;
 			if (t_ticks >= t_on + t_off) {
 				DisplayOff();
 			} else if (t_ticks >= t_on) {
 				bool b = t_always || Object.ReferenceEquals(Form.ActiveForm, t_owner);
 				if (b != Visible) {
+					if (b) {
+						SetText(t_text);
+					}
 					Visible = b;
 				}
 			}
