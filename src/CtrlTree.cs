@@ -751,6 +751,7 @@ public class CtrlTree : System.Windows.Forms.Control
             gr.DrawImage (bz, new System.Drawing.Rectangle (0, 0, VSize.Width, VSize.Height),
                                               0, 0, VSize.Width, VSize.Height,
                                               System.Drawing.GraphicsUnit.Pixel, ia);
+            ia.Dispose ();
 
             bz.Dispose ();
         }
@@ -763,7 +764,7 @@ public class CtrlTree : System.Windows.Forms.Control
     private void Tree_Resize (object sender, System.EventArgs e)
     {
         System.Drawing.Size size = this.ClientSize;
-        // A zero width or height is skipped, so the bars are never given negative bounds.
+        // A zero width or height is skipped.
         if (size.Width != 0 && this.ClientSize.Height != 0)
         {
             this.ScrollResize ();
@@ -1330,9 +1331,10 @@ public class CtrlTree : System.Windows.Forms.Control
         int dw = SystemInformation.VerticalScrollBarWidth;
         int dh = SystemInformation.HorizontalScrollBarHeight;
         // The viewport always leaves room for both bars, even when they are hidden. VSize is the
-        // client size minus the bar width and height.
-        this.ScrollV.SetBounds (this.ClientSize.Width - dw, 0, dw, this.ClientSize.Height - dh);
-        this.ScrollH.SetBounds (0, this.ClientSize.Height - dh, this.ClientSize.Width - dw, dh);
+        // client size minus the bar width and height, but at least one pixel, so a control smaller
+        // than a bar still paints.
+        this.ScrollV.SetBounds (this.ClientSize.Width - dw, 0, dw, Math.Max (1, this.ClientSize.Height - dh));
+        this.ScrollH.SetBounds (0, this.ClientSize.Height - dh, Math.Max (1, this.ClientSize.Width - dw), dh);
         VSize.Width = ScrollH.Size.Width;
         VSize.Height = ScrollV.Size.Height;
         ScrollResolve ();

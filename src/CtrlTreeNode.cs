@@ -544,6 +544,7 @@ namespace Library {
 				}
 				wi = g.MeasureString(txt, fn).ToSize().Width;
 				g.Dispose();
+				fn.Dispose();
 				dm2.Dispose();
 			}
 			size_link = new Size(wi, hi);
@@ -567,6 +568,7 @@ namespace Library {
 				}
 				wi = g.MeasureString(txt, fn).ToSize().Width;
 				g.Dispose();
+				fn.Dispose();
 				dm2.Dispose();
 			}
 			size_text = new Size(wi, hi);
@@ -838,6 +840,7 @@ namespace Library {
 					ImageAttributes ia = new ImageAttributes();
 					ia.SetColorMatrix(cm, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 					g.DrawImage(my_image, new Rectangle(ix, iy, size_image.Width, size_image.Height), 0, 0, my_image.Width, my_image.Height, GraphicsUnit.Pixel, ia);
+					ia.Dispose();
 				}
 
 				// draw link

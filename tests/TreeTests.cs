@@ -244,6 +244,10 @@ public class TreeTests : IDisposable {
 		Assert.Equal(t.ClientSize.Height - SystemInformation.HorizontalScrollBarHeight, v.Height);
 		Assert.Equal(v.Height, v.LargeChange);
 		Assert.Equal(4, log.Count(s => s == "Scrolled"));
+
+		// A control smaller than a bar still paints.
+		form.ClientSize = new Size(10, 10);
+		Assert.Equal(0, Ink(new Rectangle(0, 0, t.Width, t.Height), c => c.A == 0));
 	}
 
 	[Fact]
