@@ -647,8 +647,7 @@ public class CtrlTree : System.Windows.Forms.Control
     {
         int w, h;
 
-        System.Drawing.Size size = this.ClientSize;
-        w = size.Width;
+        w = this.ClientSize.Width;
         h = this.ClientSize.Height;
 
         // Everything is composed off screen and copied to the screen once. Together with the empty
@@ -763,9 +762,8 @@ public class CtrlTree : System.Windows.Forms.Control
 
     private void Tree_Resize (object sender, System.EventArgs e)
     {
-        System.Drawing.Size size = this.ClientSize;
         // A zero width or height is skipped.
-        if (size.Width != 0 && this.ClientSize.Height != 0)
+        if (this.ClientSize.Width != 0 && this.ClientSize.Height != 0)
         {
             this.ScrollResize ();
             this.Redraw ();
@@ -840,7 +838,7 @@ public class CtrlTree : System.Windows.Forms.Control
             // A standard notch has a Delta of 120. With 3 lines per notch that gives 3 clicks, and
             // at 8 pixels per click a scroll of 24 pixels. The wheel only scrolls while the
             // control has focus and the vertical bar is shown.
-            int clicks = e.Delta * System.Windows.Forms.SystemInformation.MouseWheelScrollLines / 120;
+            int clicks = e.Delta * System.Windows.Forms.SystemInformation.MouseWheelScrollLines / System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
             if (clicks != 0)
             {
                 int scroll = clicks * 8;
@@ -973,17 +971,17 @@ public class CtrlTree : System.Windows.Forms.Control
         // This fits the bitmap inside the viewport with its aspect ratio kept, then centres it.
         // For example, a 400x300 viewport (s 1.33) and a 200x100 bitmap (t 2) give 400x200 drawn
         // at y 50.
-        float s = (float)the_size.Width / (float)the_size.Height;
-        float t = (float)the_bitmap.Width / (float)the_bitmap.Height;
+        float s = (float)the_size.Width / the_size.Height;
+        float t = (float)the_bitmap.Width / the_bitmap.Height;
         int w, h;
         if (t > s)
         {
             w = the_size.Width;
-            h = (int)((float)the_size.Width / t);
+            h = (int)(the_size.Width / t);
         }
         else
         {
-            w = (int)((float)the_size.Height * t);
+            w = (int)(the_size.Height * t);
             h = the_size.Height;
         }
         int x = (the_size.Width - w) / 2;

@@ -5,8 +5,6 @@ using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 
-using Library;
-
 namespace Library {
 	public class CtrlTreeNode : CtrlTreeBase {
 		//-----
@@ -778,7 +776,7 @@ namespace Library {
 							// Expanded arrow side is the door size over the square root of two,
 							// plus one; e.g. size_door 9 gives 81 / 2 = 40 in integer division,
 							// sqrt 6.32, rounded 6, plus 1 = 7.
-							int da = (int)Math.Round(Math.Sqrt((double)(size_door * size_door / 2)), 0) + 1;
+							int da = (int)Math.Round(Math.Sqrt(size_door * size_door / 2), 0) + 1;
 							int db = da;
 							int mx = dx + (size_door - da) / 2;
 							int my = dy + (size_door - db) / 2;
