@@ -676,26 +676,26 @@ public class CtrlTree : System.Windows.Forms.Control
         // While suspended, only the background is painted and VMap is left as it was.
         if (suspended == false)
         {
-            System.Drawing.Bitmap bz = new System.Drawing.Bitmap (VSize.Width, VSize.Height);
-            System.Drawing.Graphics br = System.Drawing.Graphics.FromImage (bz);
+            System.Drawing.Bitmap bm_view = new System.Drawing.Bitmap (VSize.Width, VSize.Height);
+            System.Drawing.Graphics gr_view = System.Drawing.Graphics.FromImage (bm_view);
 
             // Layers go bottom to top: back tile, back stretch, nodes, fore tile, fore stretch.
             if (i_back_tile != null)
             {
-                DrawTile (br, VSize, i_back_tile);
+                DrawTile (gr_view, VSize, i_back_tile);
             }
             if (i_back_stretch != null)
             {
-                DrawStretch (br, VSize, i_back_stretch);
+                DrawStretch (gr_view, VSize, i_back_stretch);
             }
 
-            CtrlTreeNode n_check = null;
+            CtrlTreeNode n_track = null;
             CtrlTreeNode n_select = null;
             // Hot tracking and selection only change the drawing; the tracked and selected nodes
             // are kept either way.
             if (this.hot_tracking == true)
             {
-                n_check = n_tracked;
+                n_track = n_tracked;
             }
             if (this.hide_select == false)
             {
@@ -706,28 +706,28 @@ public class CtrlTree : System.Windows.Forms.Control
             // only sees the map from the last unsuspended paint, so before the first paint every
             // hit test finds no node.
             VMap = new object [VSize.Height];
-            System.Drawing.Bitmap be = Root.Paint (VPos,
-                                                  VSize,
-                                                  draw_style,
-                                                  show_lines,
-                                                  color_back,
-                                                  color_line,
-                                                  VMap,
-                                                  n_check,
-                                                  n_select);
-            br.DrawImage (be, 0, 0);
-            be.Dispose ();
+            System.Drawing.Bitmap bm_nodes = Root.Paint (VPos,
+                                                        VSize,
+                                                        draw_style,
+                                                        show_lines,
+                                                        color_back,
+                                                        color_line,
+                                                        VMap,
+                                                        n_track,
+                                                        n_select);
+            gr_view.DrawImage (bm_nodes, 0, 0);
+            bm_nodes.Dispose ();
 
             if (i_fore_tile != null)
             {
-                DrawTile (br, VSize, i_fore_tile);
+                DrawTile (gr_view, VSize, i_fore_tile);
             }
             if (i_fore_stretch != null)
             {
-                DrawStretch (br, VSize, i_fore_stretch);
+                DrawStretch (gr_view, VSize, i_fore_stretch);
             }
 
-            br.Dispose ();
+            gr_view.Dispose ();
 
             ColorMatrix cm = new ColorMatrix();
             cm.Matrix00 = 1.0F;
@@ -747,12 +747,12 @@ public class CtrlTree : System.Windows.Forms.Control
             ImageAttributes ia = new ImageAttributes ();
             ia.SetColorMatrix (cm, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
-            gr.DrawImage (bz, new System.Drawing.Rectangle (0, 0, VSize.Width, VSize.Height),
+            gr.DrawImage (bm_view, new System.Drawing.Rectangle (0, 0, VSize.Width, VSize.Height),
                                               0, 0, VSize.Width, VSize.Height,
                                               System.Drawing.GraphicsUnit.Pixel, ia);
             ia.Dispose ();
 
-            bz.Dispose ();
+            bm_view.Dispose ();
         }
 
         gr.Dispose ();

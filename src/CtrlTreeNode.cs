@@ -193,13 +193,13 @@ namespace Library {
 
 			set {
 				if (! Object.ReferenceEquals(my_image, value)) {
-					int wsx = 0;
-					int wsy = 0;
-					int w1sx = 0;
-					int w1sy = 0;
+					int old_w = 0;
+					int old_h = 0;
+					int new_w = 0;
+					int new_h = 0;
 					if (my_image != null) {
-						wsx = size_image.Width;
-						wsy = size_image.Height;
+						old_w = size_image.Width;
+						old_h = size_image.Height;
 						// The old image is disposed when replaced, so this node owns the bitmap it
 						// is given and callers must not use it afterwards.
 						my_image.Dispose();
@@ -207,12 +207,12 @@ namespace Library {
 					my_image = value;
 					Measure();
 					if (my_image != null) {
-						w1sx = size_image.Width;
-						w1sy = size_image.Height;
+						new_w = size_image.Width;
+						new_h = size_image.Height;
 					}
 					// A repaint is enough when the image size stays the same; a size change needs
 					// a new layout. Both sizes are zero when there is no image.
-					if ((w1sx == wsx) && (w1sy == wsy)) {
+					if ((new_w == old_w) && (new_h == old_h)) {
 						Redraw();
 					} else {
 						Rebuild();
@@ -528,8 +528,8 @@ namespace Library {
 			// measure the area of the hyper link text
 			wi = 0;
 			if (my_link.Length > 0) {
-				Bitmap dm2 = new Bitmap(1, 1);
-				Graphics g = Graphics.FromImage(dm2);
+				Bitmap dummy = new Bitmap(1, 1);
+				Graphics g = Graphics.FromImage(dummy);
 				FontStyle fs = FontStyle.Regular;
 				fs |= FontStyle.Underline;
 				Font fn = new Font(font_name, fsz, fs, GraphicsUnit.Pixel);
@@ -543,15 +543,15 @@ namespace Library {
 				wi = g.MeasureString(txt, fn).ToSize().Width;
 				g.Dispose();
 				fn.Dispose();
-				dm2.Dispose();
+				dummy.Dispose();
 			}
 			size_link = new Size(wi, hi);
 
 			// measure the area of the node text
 			wi = 0;
 			if (my_text.Length > 0) {
-				Bitmap dm2 = new Bitmap(1, 1);
-				Graphics g = Graphics.FromImage(dm2);
+				Bitmap dummy = new Bitmap(1, 1);
+				Graphics g = Graphics.FromImage(dummy);
 				FontStyle fs = FontStyle.Regular;
 				if (font_bold)   { fs |= FontStyle.Bold; }
 				if (font_italic) { fs |= FontStyle.Italic; }
@@ -567,7 +567,7 @@ namespace Library {
 				wi = g.MeasureString(txt, fn).ToSize().Width;
 				g.Dispose();
 				fn.Dispose();
-				dm2.Dispose();
+				dummy.Dispose();
 			}
 			size_text = new Size(wi, hi);
 
@@ -690,15 +690,15 @@ namespace Library {
 				bool is_tracked = Object.ReferenceEquals(this, n_tracked);
 				bool is_selected = Object.ReferenceEquals(this, n_selected);
 				// use relative coordinates
-				int wi = my_area.Left - my_view.Left;
-				int hi = my_area.Top - my_view.Top;
+				int rx = my_area.Left - my_view.Left;
+				int ry = my_area.Top - my_view.Top;
 				int exx = my_area.Size.Width;
 				int exy = my_area.Size.Height;
 				// draw line start: big cross
 				if (show_lines) {
-					int mxa = wi + 2 + size_door / 2;
-					int mya = hi + exy / 2 + 1;
-					int mxb = wi + size_indent - 2;
+					int mxa = rx + 2 + size_door / 2;
+					int mya = ry + exy / 2 + 1;
+					int mxb = rx + size_indent - 2;
 					int myb = mya;
 					g.DrawLine(p_lines, mxa, mya, mxb, myb);
 					if (the_parent != null) {
@@ -706,12 +706,12 @@ namespace Library {
 						// root, so the tree has no stub above its top node.
 						if (! IsFirst || ! (the_parent is CtrlTreeRoot)) {
 							mxb = mxa;
-							myb = hi;
+							myb = ry;
 							g.DrawLine(p_lines, mxa, mya, mxb, myb);
 						}
 						if (! IsLast) {
 							mxb = mxa;
-							myb = hi + exy;
+							myb = ry + exy;
 							g.DrawLine(p_lines, mxa, mya, mxb, myb);
 						}
 						CtrlTreeBase te = the_parent;
@@ -720,7 +720,7 @@ namespace Library {
 						while (te.Parent != null) { // ends with r-node
 							mxa -= size_indent;
 							if (! te.IsLast) {
-								g.DrawLine(p_lines, mxa, hi, mxa, hi + exy);
+								g.DrawLine(p_lines, mxa, ry, mxa, ry + exy);
 							}
 							te = te.Parent;
 						}
@@ -729,10 +729,10 @@ namespace Library {
 
 				// draw door
 				if (the_nodes.Count > 0) {
-					int dx = wi + 2; // door start
+					int dx = rx + 2; // door start
 					// The door is centred on the row, one pixel lower, matching the line that
 					// joins it.
-					int dy = hi + exy / 2 + 1 - size_door / 2;
+					int dy = ry + exy / 2 + 1 - size_door / 2;
 					switch (draw_style) {
 					case 2: // V-shape
 						int dd = size_door;
@@ -798,8 +798,8 @@ namespace Library {
 
 				// draw check box
 				if (check_box) {
-					int cx = wi + size_indent + 1; // check start
-					int cy = hi + exy / 2 + 1 - size_check / 2;
+					int cx = rx + size_indent + 1; // check start
+					int cy = ry + exy / 2 + 1 - size_check / 2;
 					CheckBoxState cs;
 					if (is_enabled) {
 						if (is_checked) {
@@ -825,8 +825,8 @@ namespace Library {
 				if (my_image != null) {
 					// The image sits just left of the link and text, which are laid out from the
 					// right edge of the node area, with one pixel of margin.
-					int ix = wi + exx - size_text.Width - size_link.Width - 1 - size_image.Width;
-					int iy = hi + exy / 2 + 1 - size_image.Height / 2;
+					int ix = rx + exx - size_text.Width - size_link.Width - 1 - size_image.Width;
+					int iy = ry + exy / 2 + 1 - size_image.Height / 2;
 					ColorMatrix cm = new ColorMatrix();
 					cm.Matrix00 = 1f;
 					cm.Matrix11 = 1f;
@@ -843,9 +843,9 @@ namespace Library {
 
 				// draw link
 				if (my_link.Length > 0) {
-					int tx = wi + exx - size_text.Width - size_link.Width; // text start
-					int ty = hi + exy / 2 + 1 - size_link.Height / 2;
-					Color bc = Color.FromKnownColor(KnownColor.Blue);
+					int tx = rx + exx - size_text.Width - size_link.Width; // link start
+					int ty = ry + exy / 2 + 1 - size_link.Height / 2;
+					Color lc = Color.FromKnownColor(KnownColor.Blue);
 
 					// adapt font
 					int fsz = (int)(font_size * node_scale);
@@ -868,15 +868,15 @@ namespace Library {
 					}
 
 					// draw text
-					Brush br = new SolidBrush(Color.FromArgb((int)(bc.A * alpha), bc));
+					Brush br = new SolidBrush(Color.FromArgb((int)(lc.A * alpha), lc));
 					g.DrawString(my_link, fn, br, tx, ty);
 					br.Dispose();
 				}
 
 				// draw text
 				if (my_text.Length > 0) {
-					int tx = wi + exx - size_text.Width; // text start
-					int ty = hi + exy / 2 + 1 - size_text.Height / 2;
+					int tx = rx + exx - size_text.Width; // text start
+					int ty = ry + exy / 2 + 1 - size_text.Height / 2;
 					Color bc = color_back;
 					Color tc = color_text;
 					if (is_selected) {
@@ -923,7 +923,7 @@ namespace Library {
 
 				// sample tips
 				for (int yy = 0; yy < exy; yy++) {
-					int yd = hi + yy;
+					int yd = ry + yy;
 					if (yd >= 0 && yd <= m.Length - 1) {
 						m[yd] = this;
 					}

@@ -116,8 +116,8 @@ namespace Library {
 			}
 
 			// size the window to the rows
-			Bitmap dm2 = new Bitmap(1, 1);
-			Graphics g = Graphics.FromImage(dm2);
+			Bitmap dummy = new Bitmap(1, 1);
+			Graphics g = Graphics.FromImage(dummy);
 			int wi = 0;
 			int hi = 0;
 			for (int i = 0; i < t_lines.Count; i++) {
@@ -126,7 +126,7 @@ namespace Library {
 				hi += f.Height;
 			}
 			g.Dispose();
-			dm2.Dispose();
+			dummy.Dispose();
 			ClientSize = new Size(margin + wi + margin, margin + hi + margin);
 		}
 
