@@ -735,12 +735,10 @@ namespace Library {
 					int dy = ry + exy / 2 + 1 - size_door / 2;
 					switch (draw_style) {
 					case 2: // V-shape
-						int dd = size_door;
-						int de = size_door;
-						int dc = dx + dd / 2;
-						int dm = dy + de / 2;
-						int dj = dx + dd;
-						int dk = dy + de;
+						int dc = dx + size_door / 2;
+						int dm = dy + size_door / 2;
+						int dj = dx + size_door;
+						int dk = dy + size_door;
 						int dt = size_door / 4;
 						Point[] rr = new Point[3];
 						if (! is_expanded) {
